@@ -34,7 +34,8 @@ namespace MassFixStructure
 
             try
             {
-                _harmony = Harmony.CreateAndPatchAll(System.Reflection.Assembly.GetExecutingAssembly(), PluginGUID);
+                _harmony = new Harmony(PluginGUID);
+                _harmony.PatchAll(System.Reflection.Assembly.GetExecutingAssembly());
                 Log.LogInfo($"{PluginName} v{PluginVersion} successfully initialized and patched.");
                 Log.LogInfo("Special thanks to streamer SampleStreamer! Twitch: https://streams.example/samplestreamer | Hub: https://samplestreamer.example/site/");
             }
@@ -46,7 +47,7 @@ namespace MassFixStructure
 
         private void OnDestroy()
         {
-            _harmony?.UnpatchSelf();
+            _harmony?.UnpatchAll(PluginGUID);
             Log.LogInfo($"{PluginName} unpatched and unloaded.");
         }
     }

@@ -65,12 +65,12 @@ namespace MassFixStructure.Patches
                 return true;
             }
 
-            // Resolve dynamic networked configurations (clamp to server limits if connected)
+            // Resolve dynamic networked configurations (clamp to server limits if connected as client)
             int maxRepairs = ModConfig.MaxRepairsPerSwing.Value;
             float maxRadius = ModConfig.SearchRadius.Value;
             bool requireWorkbench = ModConfig.RequireWorkbench.Value;
 
-            if (Network.NetworkManager.ServerHasMod)
+            if (Network.NetworkManager.ServerHasMod && ZNet.instance != null && !ZNet.instance.IsServer())
             {
                 maxRepairs = Math.Min(maxRepairs, Network.NetworkManager.ServerMaxRepairs);
                 maxRadius = Math.Min(maxRadius, Network.NetworkManager.ServerSearchRadius);
