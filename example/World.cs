@@ -23,7 +23,7 @@ namespace MassFixStructure.Example
 
         public World(bool multiplayer = false)
         {
-            MonoBehaviour.RunFrame(1f);
+            MonoBehaviour.RunFrame(1f); // time moves on between sessions
             Plugin = (MassFixStructurePlugin)Chainloader.Load(typeof(MassFixStructurePlugin).Assembly);
             Server = multiplayer ? new ZNet(true, 1L) { m_dedicated = true } : null;
             Local = new ZNet(!multiplayer, multiplayer ? 2L : 1L);

@@ -15,13 +15,9 @@ namespace UnityEngine
         public Vector3(float x, float y, float z) { this.x = x; this.y = y; this.z = z; }
         public static float Distance(Vector3 a, Vector3 b) =>
             MathF.Sqrt((a.x - b.x) * (a.x - b.x) + (a.y - b.y) * (a.y - b.y) + (a.z - b.z) * (a.z - b.z));
-        public override string ToString() => $"({x}, {y}, {z})";
     }
 
-    public struct Quaternion
-    {
-        public static Quaternion identity => default;
-    }
+    public struct Quaternion { }
 
     public static class Mathf
     {
@@ -84,18 +80,13 @@ namespace UnityEngine
         public T? GetComponent<T>() where T : class => gameObject.GetComponent<T>();
     }
 
-    public class Behaviour : Component { }
-
-    public class Coroutine { }
-
-    public class MonoBehaviour : Behaviour
+    public class MonoBehaviour : Component
     {
         private static readonly List<IEnumerator> s_coroutines = new List<IEnumerator>();
 
-        public Coroutine StartCoroutine(IEnumerator routine)
+        public void StartCoroutine(IEnumerator routine)
         {
             if (routine.MoveNext()) s_coroutines.Add(routine);
-            return new Coroutine();
         }
 
         /// <summary>Runs one frame: advances Time.time and steps every started coroutine once.</summary>

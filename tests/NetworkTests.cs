@@ -16,14 +16,18 @@ namespace MassFixStructure.Tests
             Assert.True(NetworkManager.ServerHasMod);
             var pieces = new[] { 0f, 2f, 4f }.Select(x => world.Place(x, 50f)).ToList();
 
-            ModConfig.MaxRepairsPerSwing.Value = 2;
+            // The server greets a peer that connects; a client that connects announces itself and is answered.
+            ModConfig.MaxRepairsPerSwing.Value = 1;
             world.Server!.Enter();
             world.Server.m_routedRpc.AddPeer(new ZNetPeer { m_uid = world.Local.m_uid });
-            ModConfig.MaxRepairsPerSwing.Value = 200;
             ZNet.Route(world.Local, world.Server);
+            Assert.Equal(1, NetworkManager.ServerMaxRepairs);
+            ModConfig.MaxRepairsPerSwing.Value = 2;
+            world.Local.m_routedRpc.AddPeer(new ZNetPeer { m_uid = world.Server.m_uid });
+            ZNet.Route(world.Local, world.Server);
+            ModConfig.MaxRepairsPerSwing.Value = 200;
             world.Swing(pieces[0]);
 
-            Assert.Equal(2, NetworkManager.ServerMaxRepairs);
             Assert.Equal(new[] { 100f, 100f, 50f }, pieces.Select(world.Health));
         }
 
