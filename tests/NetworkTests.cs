@@ -43,6 +43,14 @@ namespace MassFixStructure.Tests
             Assert.All(pieces, p => Assert.Equal(1f, p.m_healthVisual));
             Assert.Equal(90f, world.Player.m_stamina);
             Assert.Equal("MassFix: Repaired 4 pieces (Server Synced)", world.Player.m_lastMessage);
+
+            // A sync from a peer other than the server is ignored.
+            var forged = new ZPackage();
+            forged.Write(1);
+            forged.Write(pieces[1].GetComponent<ZNetView>()!.GetZDO()!.m_uid);
+            forged.Write(1f);
+            world.Local.m_routedRpc.Deliver(3L, NetworkManager.RPC_SYNC_REPAIRS, forged);
+            Assert.Equal(100f, world.Health(pieces[1]));
         }
 
         private static void SendBatch(World world, int count, params (WearNTear wnt, float health)[] entries)

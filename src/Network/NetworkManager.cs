@@ -395,7 +395,7 @@ namespace MassFixStructure.Network
                 return;
             }
 
-            if (pkg == null || ZNetScene.instance == null) return;
+            if (pkg == null || ZNetScene.instance == null || sender != GetServerPeerID()) return; // only the server's checked sync
 
             try
             {
